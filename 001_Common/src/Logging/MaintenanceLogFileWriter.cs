@@ -1,0 +1,27 @@
+namespace Common.Logging
+{
+    /// <summary>
+    /// Writes Maintenance entries into 256 KiB rolling files, keeping the default five files.
+    /// </summary>
+    public class MaintenanceLogFileWriter : RollingFileLogWriter
+    {
+        public const string Tag = "Maintenance";
+
+        private const int MinimumLogFileLength = 1024*256;
+
+        public MaintenanceLogFileWriter() :
+            base(
+                new MaintenanceLogFilter(),
+                new RolloverSizeStrategy(LogFolder.Maintenance, "{0}.log", MinimumLogFileLength))
+        {
+        }
+
+        /// <summary>
+        /// This property does not override the LogWriterType used by LogManager.GetLogWriter.
+        /// </summary>
+        public LogWriterTypes LogWriterName
+        {
+            get { return LogWriterTypes.MaintenanceLogFileWriter; }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Common.Logging
+{
+    /// <summary>
+    /// Passes only entries typed "Operational". An entry without a type is rejected.
+    /// </summary>
+    public class OperationalLogFilter : ILogFilter
+    {
+        public bool Allows(IDictionary<string, string> logEntry)
+        {
+            string entryType;
+            logEntry.TryGetValue(LogManager.TypeKey, out entryType);
+            return "Operational".Equals(entryType);
+        }
+    }
+}

@@ -1,0 +1,290 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace LorbeLio
+{
+	[Serializable]
+	public partial class SerialMsg : ICloneable, IDisposable
+	{
+		/// <summary>Constructor</summary>
+		public SerialMsg()
+		{
+			m_ParseError = ErrSerialCodes.kErrNone;
+			m_EncodedMessage = null;
+			// The native block is freed here only if Construct throws; once Construct returns, the
+			// block stays allocated and is owned through m_Message.
+			unsafe
+			{
+				ZenrolioSerialMsg* message = (ZenrolioSerialMsg*) Marshal.AllocHGlobal(1056).ToPointer();
+				bool constructed = false;
+				try
+				{
+					m_Message = ZenrolioSerialMsg.Construct(message);
+					constructed = true;
+				}
+				finally
+				{
+					if(!constructed)
+					{
+						Marshal.FreeHGlobal(new IntPtr(message));
+					}
+				}
+			}
+		}
+
+		/// <summary>Releases the native message when finalizing</summary>
+		private void FinalizeMessage()
+		{
+			Release();
+		}
+
+		/// <summary>Create a reply message with no parameters</summary>
+		public SerialMsg NewFullAcknowledgeReply()
+		{
+			SerialMsg retVal = NewReply();
+			unsafe
+			{
+				ZenrolioSerialMsg.SetNoParamsReply(retVal.m_Message, m_Message);
+			}
+			return retVal;
+		}
+
+		public void ClearParameters()
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.ClearParameters(m_Message);
+			}
+		}
+
+		public ErrSerialCodes ParseError
+		{
+			get
+			{
+				return m_ParseError;
+			}
+		}
+
+		public static ushort BroadcastAddress
+		{
+			get
+			{
+				return 0xffff;
+			}
+		}
+
+		public static ushort InvalidAddress
+		{
+			get
+			{
+				return 0xfffd;
+			}
+		}
+
+		public int GetLongValue(int index)
+		{
+			int retVal;
+			unsafe
+			{
+				retVal = ZenrolioSerialMsg.GetLongValue(m_Message, (ushort) index);
+			}
+			return retVal;
+		}
+
+		public override string ToString()
+		{
+			// Encoding.ASCII turns any byte above 127 into '?', so this text can differ from the
+			// bytes FormatMessage produced.
+			byte[] serialMsg = FormatMessage();
+			return Encoding.ASCII.GetString(serialMsg,0,serialMsg.Length);
+		}
+
+		public bool Nak
+		{
+			get
+			{
+				return m_Nak;
+			}
+			set
+			{
+				m_Nak = value;
+			}
+		}
+
+		/// <summary>
+		/// The value is cut to 16 bits, so 70000 is stored as 4464.
+		/// </summary>
+		public void SetParm(int i, int value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.INT, 0);
+			}
+		}
+
+		public void SetParm(int i, [MarshalAs(UnmanagedType.U1)] bool v, sbyte c)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, v ? (short) 1 : (short) 0, ParmFlags.BOOL, c);
+			}
+		}
+
+		public void SetParm(int i, byte v, sbyte c)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) v, ParmFlags.U8, c);
+			}
+		}
+
+		public void SetParm(int i, ushort v, sbyte c)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) v, ParmFlags.INT, c);
+			}
+		}
+
+		public void SetParm(int i, short v, sbyte c)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, v, ParmFlags.INT, c);
+			}
+		}
+
+		public void SetParm(int i, [MarshalAs(UnmanagedType.U1)] bool value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, value ? (short) 1 : (short) 0, ParmFlags.BOOL, 0);
+			}
+		}
+
+		public void SetParm(int i, byte value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.U8, 0);
+			}
+		}
+
+		public void SetParm(int i, short value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, value, ParmFlags.INT, 0);
+			}
+		}
+
+		public void SetParm(int i, ushort value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.U16, 0);
+			}
+		}
+
+		/// <summary>
+		/// Only the low 32 bits of value reach the native call.
+		/// </summary>
+		public void SetParm(ushort i, long value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, i, (int) value, ParmFlags.HEX);
+			}
+		}
+
+		/// <summary>
+		/// Like SetParm4, only the low 16 bits of value are kept.
+		/// </summary>
+		public void SetParm2(int i, int value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.HEX2, 0);
+			}
+		}
+
+		public void SetParm4(int i, int value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.HEX4, 0);
+			}
+		}
+
+		public void SetDelimiter(int index, [MarshalAs(UnmanagedType.U2)] char value)
+		{
+			ushort fullIndex = (ushort) index;
+			unsafe
+			{
+				// The value is stored first, then the same index is marked as the last delimiter.
+				ZenrolioSerialMsg.SetValue(m_Message, fullIndex, (short) value, ParmFlags.DELIMITER, 0);
+				ZenrolioSerialMsg.SetDelimiterLast(m_Message, fullIndex);
+			}
+		}
+
+		public void SetModifier(int index, [MarshalAs(UnmanagedType.U2)] char mod)
+		{
+			unsafe
+			{
+				// Only the low 8 bits of the char are kept, so characters above 255 change.
+				ZenrolioSerialMsg.SetModifier(m_Message, (ushort) index, (byte) mod);
+			}
+		}
+
+		public string EncodedMessage
+		{
+			get
+			{
+				// Set only for messages cut from a received buffer; otherwise the text is
+				// formatted again on every get.
+				if(string.IsNullOrEmpty(m_EncodedMessage))
+				{
+					return ToString();
+				}
+				return m_EncodedMessage;
+			}
+		}
+
+		internal void SetEncodedMessageBytes(byte[] byteArray, int index, int length)
+		{
+			m_EncodedMessage = Encoding.ASCII.GetString(byteArray, index, length);
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			// Both paths release the native message, so the finalizer path frees it as well.
+			if(disposing)
+			{
+				Release();
+			}
+			else
+			{
+				Release();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		/// <summary>
+		/// Fields marked NonSerialized get their default value in a serialized copy, so such a copy
+		/// holds a null native pointer.
+		/// </summary>
+		[NonSerialized] unsafe ZenrolioSerialMsg* m_Message;
+		[NonSerialized] ErrSerialCodes m_ParseError;
+		[NonSerialized] bool m_Nak;
+		[NonSerialized] string m_EncodedMessage;
+	}
+}

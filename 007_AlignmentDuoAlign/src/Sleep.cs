@@ -1,0 +1,6 @@
+using System;
+
+namespace Alignment.DuoAlign
+{
+    public delegate void Sleep(TimeSpan timeSpan);
+}
