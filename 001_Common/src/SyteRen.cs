@@ -118,9 +118,9 @@ namespace Common
             FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.ListDirectory, baseDirectory);
             string response = GetFtpStringResponse(ftpRequest);
 
-            // Each name in the listing is one line; blank lines are dropped, so an empty listing
-            // gives an empty array.
-            ftpList = response.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            // Each name in the listing is one line, ended by CR LF or LF alone; blank lines are
+            // dropped, so an empty listing gives an empty array.
+            ftpList = response.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             return ftpList;
         }
@@ -151,9 +151,8 @@ namespace Common
         /// <returns>True means success.</returns>
         public bool DeleteFile(string fileName)
         {
-            // Always reports failure without sending a request.
-            bool retVal = false;
-            return retVal;
+            FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.DeleteFile, "/" + fileName);
+            return GetFtpResponse(ftpRequest);
         }
 
         /// <summary>
@@ -163,9 +162,8 @@ namespace Common
         /// <returns>True means success.</returns>
         public bool DeleteDirectory(string directoryName)
         {
-            // Always reports failure without sending a request.
-            bool retVal = false;
-            return retVal;
+            FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.RemoveDirectory, "/" + directoryName);
+            return GetFtpResponse(ftpRequest);
         }
 
         /// <summary>

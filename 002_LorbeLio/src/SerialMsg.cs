@@ -278,6 +278,222 @@ namespace LorbeLio
 			GC.SuppressFinalize(this);
 		}
 
+		~SerialMsg()
+		{
+			FinalizeMessage();
+		}
+
+		/// <summary>Frees the native message; later calls do nothing.</summary>
+		public void Release()
+		{
+			unsafe
+			{
+				if(m_Message != null)
+				{
+					Marshal.FreeHGlobal(new IntPtr(m_Message));
+					m_Message = null;
+				}
+			}
+		}
+
+		public object Clone()
+		{
+			SerialMsg retVal = new SerialMsg();
+			unsafe
+			{
+				*retVal.m_Message = *m_Message;
+			}
+			retVal.m_ParseError = m_ParseError;
+			retVal.m_Nak = m_Nak;
+			retVal.m_EncodedMessage = m_EncodedMessage;
+			return retVal;
+		}
+
+		/// <summary>Create a reply with the same code and subcode, sent back to the source</summary>
+		public SerialMsg NewReply()
+		{
+			SerialMsg retVal = new SerialMsg();
+			unsafe
+			{
+				retVal.m_Message->Code = m_Message->Code;
+				retVal.m_Message->SubCode = m_Message->SubCode;
+				retVal.m_Message->Flags = ZenrolioSerialMsg.MsgFlags.Reply;
+				retVal.m_Message->SourceAddress = m_Message->DestAddress;
+				retVal.m_Message->DestAddress = m_Message->SourceAddress;
+			}
+			return retVal;
+		}
+
+		public KCode Code
+		{
+			get
+			{
+				unsafe
+				{
+					return new KCode(m_Message->Code);
+				}
+			}
+			set
+			{
+				unsafe
+				{
+					m_Message->Code = value.Code;
+				}
+			}
+		}
+
+		public KCode SubCode
+		{
+			get
+			{
+				unsafe
+				{
+					return new KCode(m_Message->SubCode);
+				}
+			}
+		}
+
+		public bool IsRequest
+		{
+			get
+			{
+				return HasFlag(ZenrolioSerialMsg.MsgFlags.Request);
+			}
+		}
+
+		/// <summary>True when the message began with "$": it asks for an acknowledgement</summary>
+		public bool Acknowledge
+		{
+			get
+			{
+				return HasFlag(ZenrolioSerialMsg.MsgFlags.Acknowledge);
+			}
+		}
+
+		/// <summary>True when the message began with "$$": it asks for a reply that repeats its values</summary>
+		public bool FullAcknowledge
+		{
+			get
+			{
+				return HasFlag(ZenrolioSerialMsg.MsgFlags.FullAcknowledge);
+			}
+		}
+
+		public ushort SourceAddress
+		{
+			get
+			{
+				unsafe
+				{
+					return m_Message->SourceAddress;
+				}
+			}
+			set
+			{
+				unsafe
+				{
+					m_Message->SourceAddress = value;
+				}
+			}
+		}
+
+		public ushort DestAddress
+		{
+			get
+			{
+				unsafe
+				{
+					return m_Message->DestAddress;
+				}
+			}
+			set
+			{
+				unsafe
+				{
+					m_Message->DestAddress = value;
+				}
+			}
+		}
+
+		public int NumberParms
+		{
+			get
+			{
+				unsafe
+				{
+					return m_Message->NumberParms;
+				}
+			}
+		}
+
+		public void SetParm(int i, string value)
+		{
+			unsafe
+			{
+				ZenrolioSerialMsg.SetText(m_Message, (ushort) i, value);
+			}
+		}
+
+		public int GetValue(int index)
+		{
+			return GetLongValue(index);
+		}
+
+		public string GetString(int index)
+		{
+			unsafe
+			{
+				return ZenrolioSerialMsg.GetString(m_Message, index);
+			}
+		}
+
+		public bool IsNumberParm(int index)
+		{
+			if(index < 0 || index >= NumberParms)
+			{
+				return false;
+			}
+			unsafe
+			{
+				ParmFlags kind = ZenrolioSerialMsg.GetKind(m_Message, index);
+				return kind != ParmFlags.TEXT && kind != ParmFlags.DELIMITER;
+			}
+		}
+
+		/// <summary>The modifier character of a parameter, or '\0' when it has none</summary>
+		public char GetModifier(int index)
+		{
+			unsafe
+			{
+				return ZenrolioSerialMsg.GetModifier(m_Message, index);
+			}
+		}
+
+		public byte[] FormatMessage()
+		{
+			unsafe
+			{
+				return ZenrolioSerialMsg.Format(m_Message);
+			}
+		}
+
+		/// <summary>Fills the message from the one that starts at buffer[index]; ParseError tells how it went</summary>
+		public void ParseMessage(byte[] buffer, int index)
+		{
+			unsafe
+			{
+				m_ParseError = ZenrolioSerialMsg.Parse(m_Message, buffer, index);
+			}
+		}
+
+		private bool HasFlag(ZenrolioSerialMsg.MsgFlags flag)
+		{
+			unsafe
+			{
+				return (m_Message->Flags & flag) != 0;
+			}
+		}
+
 		/// <summary>
 		/// Fields marked NonSerialized get their default value in a serialized copy, so such a copy
 		/// holds a null native pointer.

@@ -15,6 +15,8 @@ namespace EvroVik
         UnsavedControl = 4,
         /// <summary>Represents a control of All Classes.</summary>
         ControlClassAll = 5,
+        /// <summary>Represents an alignment control.</summary>
+        ALIGN = 6,
     }
 
     /// <summary>
@@ -56,6 +58,8 @@ namespace EvroVik
         ServiceType = 15,
         /// <summary>Represents the lamp entry function.</summary>
         LampEntryType = 16,
+        /// <summary>Represents a control driven through the interface box.</summary>
+        INTERFACE_BOX = 17,
     }
 
     /// <summary>

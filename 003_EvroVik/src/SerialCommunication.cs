@@ -10,10 +10,6 @@ using System.Net.NetworkInformation;
 
 namespace EvroVik
 {
-    public delegate void NotifyHandler(LorbeLio.SerialMsg message);
-    public delegate void OutOfBandHandler(byte[] message);
-    public delegate void ConnectionStateChangedHandler(SerialCommunication commHandler, bool connected);
-
     public class SerialCommunication:ISendZenrolioSerial, IDisposable
     {
         private object m_StreamLockObject = new object();
@@ -177,16 +173,16 @@ namespace EvroVik
             }
             catch (SocketException sock_e)
             {
-                EngineeringLog.LogEvent(LogManager.Severity.SEV_ERROR, "Socket Exception in SerialCommunication.ReadFromSocket: " + sock_e.SocketErrorCode + "\n" + sock_e.ToString());
+                EngineeringLog.LogEvent(LogManager.Severity.Error, "Socket Exception in SerialCommunication.ReadFromSocket: " + sock_e.SocketErrorCode + "\n" + sock_e.ToString());
             }
             catch (IOException io_e)
             {
                 // This is a NORMAL occurrence - when the socket is closed, this routine will get here. Ignore it.
-                EngineeringLog.LogEvent(LogManager.Severity.SEV_INFO, "SerialHandler socket closed: " + io_e.Message);
+                EngineeringLog.LogEvent(LogManager.Severity.Info, "SerialHandler socket closed: " + io_e.Message);
             }
             catch (System.Exception except)
             {
-                EngineeringLog.LogEvent(LogManager.Severity.SEV_ERROR, "Unhandled Exception in SerialCommunication.ReadFromSocket\n" + except.ToString());
+                EngineeringLog.LogEvent(LogManager.Severity.Error, "Unhandled Exception in SerialCommunication.ReadFromSocket\n" + except.ToString());
             }
             finally
             {
@@ -195,7 +191,7 @@ namespace EvroVik
                 // null read and any exception.
                 OnConnectionStateChanged(false);
 
-                EngineeringLog.LogEvent(LogManager.Severity.SEV_INFO, "Stopping Thread: " + Thread.CurrentThread.Name);
+                EngineeringLog.LogEvent(LogManager.Severity.Info, "Stopping Thread: " + Thread.CurrentThread.Name);
 
                 CloseStream();
                 if (deserializer != null)
@@ -211,7 +207,7 @@ namespace EvroVik
             // Once the stream is closed, messages are logged and not sent.
             if (m_Stream == null)
             {
-                EngineeringLog.LogEvent(LogManager.Severity.SEV_ERROR, "SerialCommunication:Send(SerialMsg message) (m_Stream == null).");
+                EngineeringLog.LogEvent(LogManager.Severity.Error, "SerialCommunication:Send(SerialMsg message) (m_Stream == null).");
                 return;
             }
 

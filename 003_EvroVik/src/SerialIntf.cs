@@ -21,4 +21,11 @@ namespace EvroVik
         /// <param name="message">The message to send.</param>
         void Send(SerialMsg message);
     }
+
+    /// <summary>
+    /// Represents an object that exchanges KLV messages; handlers are handed one beside the serial port.
+    /// </summary>
+    public interface ISendReceiveKlv
+    {
+    }
 }

@@ -109,7 +109,7 @@ namespace EvroVik
                     catch (Exception exception)
                     {
                         // A registry failure is only logged; listening still goes ahead.
-                        EngineeringLog.LogEvent(LogManager.Severity.ERROR, "Unable to update registry with KeepAliveTime\n" + exception.ToString());
+                        EngineeringLog.LogEvent(LogManager.Severity.Error, "Unable to update registry with KeepAliveTime\n" + exception.ToString());
                     }
                     finally
                     {
@@ -133,7 +133,7 @@ namespace EvroVik
             }
             catch (SocketException socketException)
             {
-                EngineeringLog.LogEvent(LogManager.Severity.ERROR,
+                EngineeringLog.LogEvent(LogManager.Severity.Error,
                                         "Socket is already opened on port " + port + " socket error " + socketException.SocketErrorCode + "\n" + socketException.ToString());
             }
             // Only SocketException is caught here, so other failures propagate to the caller.
@@ -159,7 +159,7 @@ namespace EvroVik
         {
             // Logs the configured port even when StartListening(int) was called with a different
             // one.
-            EngineeringLog.LogEvent(LogManager.Severity.DEBUG, "Start waiting for accepts: " + m_PlainTextPortNumber);
+            EngineeringLog.LogEvent(LogManager.Severity.Debug, "Start waiting for accepts: " + m_PlainTextPortNumber);
 
             IConnectionAgent socketContext = null;
             TcpClient socket = null;
@@ -179,11 +179,11 @@ namespace EvroVik
                         socket.Client.SetSocketOption( SocketOptionLevel.Socket, SocketOptionName.KeepAlive, 1 );
                         string clientId = socket.Client.RemoteEndPoint.ToString();
                         socketContext = CreateAgent(socket);
-                        EngineeringLog.LogEvent(LogManager.Severity.DEBUG, "New serial client connected: " + clientId);
+                        EngineeringLog.LogEvent(LogManager.Severity.Debug, "New serial client connected: " + clientId);
                     }
                     else
                     {
-                        EngineeringLog.LogEvent(LogManager.Severity.INFORMATION, "Serial client connection rejected, port: " + m_PlainTextPortNumber);
+                        EngineeringLog.LogEvent(LogManager.Severity.Info, "Serial client connection rejected, port: " + m_PlainTextPortNumber);
 
                         if (socketContext != null)
                         {
@@ -208,7 +208,7 @@ namespace EvroVik
                 }
                 catch (SocketException socketException)
                 {
-                    EngineeringLog.LogEvent(LogManager.Severity.ERROR, "Exception while accepting, socket error " + socketException.SocketErrorCode + "\n" + socketException.ToString());
+                    EngineeringLog.LogEvent(LogManager.Severity.Error, "Exception while accepting, socket error " + socketException.SocketErrorCode + "\n" + socketException.ToString());
                     if (socketContext != null)
                     {
                         //extra redundant, but lets cover all bases
@@ -222,7 +222,7 @@ namespace EvroVik
                 }
                 catch (Exception exception)
                 {
-                    EngineeringLog.LogEvent(LogManager.Severity.ERROR, "Unhandled Exception in SerialServer.ListenForConnections.\n" + exception.ToString());
+                    EngineeringLog.LogEvent(LogManager.Severity.Error, "Unhandled Exception in SerialServer.ListenForConnections.\n" + exception.ToString());
 
                     if (socketContext != null)
                     {
@@ -237,7 +237,7 @@ namespace EvroVik
                 }
             }
 
-            EngineeringLog.LogEvent(LogManager.Severity.DEBUG, "Stop Waiting for accepts.");
+            EngineeringLog.LogEvent(LogManager.Severity.Debug, "Stop Waiting for accepts.");
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Alignment;
 using Alignment.DuoAlign;
-using Alignment.Properties;
 using LorbeLio;
 using EvroVik;
 using EvroVik.Handlers;
@@ -157,16 +156,16 @@ namespace Alignment.DuoAlign.Service
                 // Handle possible message errors.
                 if (message.NumberParms < 1)
                     // Missing parameter for START/STOP.
-                    using (var error = new SerialErrorMsg(message, EErrors.INVALID_DATA_FORMAT))
+                    using (var error = new SerialErrorMsg(message, EErrors.kErrTooFewParameters))
                         serialPort.Send(error);
                 else if (message.NumberParms > 1)
                     // Extraneous parameter for START/STOP.
-                    using (var error = new SerialErrorMsg(message, EErrors.EXTRA_DATA))
+                    using (var error = new SerialErrorMsg(message, EErrors.kErrTooManyParameters))
                         serialPort.Send(error);
                 else if (!message.IsNumberParm(0) || message.GetValue(0) != 0
                     && message.GetValue(0) != 1)
                     // Bad START/STOP value.
-                    using (var error = new SerialErrorMsg(message, EErrors.INVALID_COMMAND_NUMBER))
+                    using (var error = new SerialErrorMsg(message, EErrors.kErrInvalidParameter))
                         serialPort.Send(error);
                 else
                 {

@@ -40,6 +40,7 @@ namespace Common.DebugLib
         [Conditional("DEBUG")]
         public static void ReportError(DebugLevel debugLevel, string message)
         {
+            ReportError(debugLevel, message, 1);
         }
 
         
@@ -66,6 +67,7 @@ namespace Common.DebugLib
             }
 
             stringBuilder.Append("" + file + "(" + line.ToString(CultureInfo.InvariantCulture) + "): " + DebugLevelString[(int)debugLevel] + ": " + message);
+            Console.WriteLine(stringBuilder.ToString());
         }
 
         /// <summary>
@@ -132,6 +134,11 @@ namespace Common.DebugLib
         // be called I only use it in a trace listener that copes with console output.
         public static void WriteToConsole(DebugLevel debugLevel, string message)
         {
+            if ((s_debugLevel == DebugLevel.None) || (debugLevel > s_debugLevel))
+            {
+                return;
+            }
+            Console.WriteLine(message);
         }
 
         /// <summary>

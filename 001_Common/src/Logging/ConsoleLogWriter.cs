@@ -172,8 +172,8 @@ namespace Common.Logging
                     }
                     
                     logEntries.TryGetValue("severity", out severity);
-                    // The line is built but not printed anywhere in this method.
                     sb.Append(severity + " - " + sFile + " (" + sLine.ToString(CultureInfo.InvariantCulture) + "): " + strTime + "; " + severity + ": " + msgString);
+                    Console.WriteLine(sb.ToString());
                 }
             }
         }

@@ -24,11 +24,10 @@ namespace Common.Logging
         }
 
         /// <summary>
-        /// Gets the LogWriter name.
+        /// Gets the LogWriter type.
         /// </summary>
-        public LogWriterTypes LogWriterName
+        public override LogWriterTypes LogWriterType
         {
-            // This is a separate property; LogWriterType still returns the base value.
             get { return LogWriterTypes.EventLogFileWriter; }
         }
     }

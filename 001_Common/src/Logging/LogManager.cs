@@ -23,7 +23,9 @@ namespace Common.Logging
             Notice,
             Warning,
             Error,
-            Clear
+            Clear,
+            Ok,
+            Maintenance
         };
 
         public const string TypeKey = "logtype";

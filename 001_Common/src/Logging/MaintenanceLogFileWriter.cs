@@ -16,10 +16,7 @@ namespace Common.Logging
         {
         }
 
-        /// <summary>
-        /// This property does not override the LogWriterType used by LogManager.GetLogWriter.
-        /// </summary>
-        public LogWriterTypes LogWriterName
+        public override LogWriterTypes LogWriterType
         {
             get { return LogWriterTypes.MaintenanceLogFileWriter; }
         }
