@@ -295,11 +295,10 @@ namespace Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, builder.ToBytes());
             Assert.Equal(new byte[] { 2, 3 }, ByteBuilder.SubBytes(builder.ToBytes(), 1, 2));
 
-            object subscriber = new object();
             Assert.False(EventUtilities.IsSubscriber("Changed", this, this));
-            Changed += (s, e) => subscriber.GetHashCode();
             Changed += OnChanged;
             Assert.True(EventUtilities.IsSubscriber("Changed", this, this));
+            Assert.False(EventUtilities.IsSubscriber("Changed", this, builder));
 
             string name = null;
             bool background = false;
