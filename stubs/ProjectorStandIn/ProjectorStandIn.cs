@@ -181,7 +181,11 @@ namespace StandIn
                         lock (sceneMutex)
                         {
                             answer = projector.Answer(message);
-                            Scene.Write(projectors.Where(p => p.ShowsDot).Select(p => p.Dot));
+                            // Only a set command changes a pattern or a lens.
+                            if (!message.IsRequest)
+                            {
+                                Scene.Write(projectors.Where(p => p.ShowsDot).Select(p => p.Dot));
+                            }
                         }
                         Console.WriteLine(projector.Address + ": " + message.EncodedMessage + (answer != null ? " -> " + answer : ""));
                         if (answer != null)
