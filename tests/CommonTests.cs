@@ -215,7 +215,7 @@ namespace Tests
             Process server = StartServer(served, 2121);
             try
             {
-                FtpClient client = new FtpClient("ftp://127.0.0.1:2121/", "duo", "align", 2121);
+                FtpClient client = new FtpClient("ftp://127.0.0.1/", "duo", "align", 2121);
                 Assert.True(client.CreateDirectory("up"));
                 Assert.True(client.UploadFile(Path.Combine(local, "a.txt"), "up/a.txt"));
                 Assert.True(client.UploadDirectory(local, "all"));

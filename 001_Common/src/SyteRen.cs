@@ -53,7 +53,7 @@ namespace Common
         /// <param name="password">Password.</param>
         public FtpClient(string ftpAddress, string userName, string password)
         {
-            // Keeps the field's starting port, so this overload always uses port 21.
+            // Keeps the field's starting port, so a bare address uses port 21.
             Initialize(ftpAddress, userName, password, this.m_iPort);
         }
 
@@ -100,8 +100,7 @@ namespace Common
             m_FtpAddress = new Uri(ftpAddress);
             m_UserName = userName;
             m_Password = password;
-            // The port is stored but never read here; each request takes its port from the address
-            // itself.
+            // Requests use this port when the address names none of its own.
             m_iPort = port;
         }
 
@@ -406,6 +405,11 @@ namespace Common
             {
                 //// Use relative as true since we're working in a sub-directory.
                 currentUri = new Uri(this.m_FtpAddress, new Uri(baseDirectory, UriKind.Relative));
+            }
+
+            if (currentUri.IsDefaultPort)
+            {
+                currentUri = new UriBuilder(currentUri) { Port = this.m_iPort }.Uri;
             }
 
             ftpRequest = (FtpWebRequest)WebRequest.Create(currentUri);
