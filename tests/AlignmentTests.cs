@@ -17,9 +17,14 @@ namespace Tests
     {
         public readonly List<string> Sent = new List<string>();
         public Func<string, string> Responder = message => "";
+        public bool Unreachable;
 
         public void Send(string message)
         {
+            if (Unreachable)
+            {
+                throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NotConnected);
+            }
             Sent.Add(message);
         }
 
@@ -348,6 +353,7 @@ namespace Tests
         [InlineData("(PNG!046 005 000 000)", true, true)]
         [InlineData("(PNG!046 004 001 000)", true, false)]
         [InlineData("(PNG!046 003 009 000)", false, false)]
+        [InlineData("(PNG 060 001 000)", false, false)]
         public void ProjectorLogWriterWritesOnlyToModelsThatSupportIt(string png, bool tpc, bool log)
         {
             FakeSocket socket = new FakeSocket();
@@ -357,6 +363,10 @@ namespace Tests
             logProvider.RaiseAlignment("Target set");
             Assert.Equal(tpc, socket.Sent.Contains("(MSG+USER \"DuoAlign: Target set\")"));
             Assert.Equal(log, socket.Sent.Contains("(MSG+LOGN \"DuoAlign: Target set\")"));
+
+            // A projector that dropped the connection does not stop the alignment.
+            socket.Unreachable = true;
+            logProvider.RaiseAlignment("Unfixed projector aligned");
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -219,6 +220,11 @@ namespace Tests
                 Assert.True(client.CreateDirectory("up"));
                 Assert.True(client.UploadFile(Path.Combine(local, "a.txt"), "up/a.txt"));
                 Assert.True(client.UploadDirectory(local, "all"));
+                using (new FileStream(Path.Combine(local, "b.txt"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    Assert.True(client.UploadDirectory(local, "all"));
+                }
+                Assert.False(client.CreateDirectory("all"));
                 Assert.Equal(new[] { "a.txt", "b.txt" }, client.ListDirectory("all/").OrderBy(n => n));
                 Assert.Equal("alpha", client.GetFileContents("up/a.txt"));
                 string downloaded = Path.Combine(local, "down.txt");
@@ -299,6 +305,9 @@ namespace Tests
             Changed += OnChanged;
             Assert.True(EventUtilities.IsSubscriber("Changed", this, this));
             Assert.False(EventUtilities.IsSubscriber("Changed", this, builder));
+            DerivedOwner derived = new DerivedOwner();
+            derived.Changed += OnChanged;
+            Assert.True(EventUtilities.IsSubscriber("Changed", derived, this));
 
             string name = null;
             bool background = false;
@@ -313,11 +322,22 @@ namespace Tests
         {
         }
 
+        private class DerivedOwner : UtilityTests
+        {
+        }
+
+        public enum Shade
+        {
+            Dark
+        }
+
         [EnumResourcePrefix("EvroVik_EErrors_", "EvroVik.Properties.Resources", "EvroVik.dll")]
         public enum ResourceErrors
         {
             kErrTooFewParameters,
-            kErrNoText
+            kErrNoText,
+            kErrLast,
+            kErrEnd = kErrLast
         }
 
         [Fact]
@@ -330,6 +350,11 @@ namespace Tests
             Dictionary<Enum, string> texts = EnumResourcePrefixAttribute.GetStrings(typeof(ResourceErrors));
             Assert.Equal("Too few parameters", texts[ResourceErrors.kErrTooFewParameters]);
             Assert.Equal("kErrNoText", texts[ResourceErrors.kErrNoText]);
+            Assert.Equal(3, texts.Count);
+
+            Common.ComponentModel.EnumConverter shades = new Common.ComponentModel.EnumConverter(typeof(Shade));
+            Assert.Equal("Dunkel", shades.ConvertToString(null, new CultureInfo("de-DE"), Shade.Dark));
+            Assert.Equal("Dark", shades.ConvertToString(null, CultureInfo.InvariantCulture, Shade.Dark));
         }
     }
 }

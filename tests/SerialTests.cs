@@ -44,7 +44,8 @@ namespace Tests
             SerialMsg reply = request.NewReply();
             reply.SetParm(0, 42);
             reply.SetParm(1, "x\"y");
-            Assert.Equal("(DUO+STAT!42 \"x\\\"y\")", reply.ToString());
+            reply.SetParm(2, (ushort)40000, (sbyte)'P');
+            Assert.Equal("(DUO+STAT!42 \"x\\\"y\" P40000)", reply.ToString());
             SerialMsg back = Parse(reply.ToString());
             Assert.Equal(42, back.GetValue(0));
             Assert.Equal("x\"y", back.GetString(1));
@@ -72,6 +73,14 @@ namespace Tests
                 Assert.Equal(1, ((SerialMsg)formatter.Deserialize(stream)).GetValue(0));
                 Assert.Equal("xz", Encoding.ASCII.GetString((byte[])formatter.Deserialize(stream)));
                 Assert.Null(formatter.Deserialize(stream));
+            }
+
+            // A message start that never closes and fills the buffer is handed on as stray bytes.
+            using (SerialMsgFormatter formatter = new SerialMsgFormatter())
+            using (MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes("(" + new string('a', 1100))))
+            {
+                Assert.Equal(1024, ((byte[])formatter.Deserialize(stream)).Length);
+                Assert.Equal(new string('a', 77), Encoding.ASCII.GetString((byte[])formatter.Deserialize(stream)));
             }
         }
 

@@ -69,15 +69,15 @@ namespace Common
 
         public T Get()
         {
-            if (this.Size == 0)
-            {
-                throw new InvalidOperationException("Buffer is empty.");
-            }
-
             T item;
 
             lock (syncRoot)
             {
+                if (size == 0)
+                {
+                    throw new InvalidOperationException("Buffer is empty.");
+                }
+
                 item = buffer[head];
                 head++;
                 if (head == capacity)

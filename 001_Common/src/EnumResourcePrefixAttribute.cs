@@ -69,7 +69,8 @@ namespace Common
                     {
                         text = enumName;
                     }
-                    map.Add(enumValue, text);
+                    // Members that share a value share one entry.
+                    map[enumValue] = text;
                 }
             }
             catch(Exception err)

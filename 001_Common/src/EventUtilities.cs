@@ -151,7 +151,9 @@ namespace Common
                 BindingFlags.FlattenHierarchy);
             if (evt == null)
             {
-                return null;
+                // A private field of a base class is found only on that class, so the base is
+                // asked next.
+                return (type.BaseType == null) ? null : GetField(eventName, type.BaseType);
             }
 
             Type fieldType = evt.FieldType;

@@ -136,9 +136,16 @@ namespace Common
             // Just try to create a new dir. Will fail if it already exists.
             FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.MakeDirectory, "/" + directoryName);
 
-            // Creating a directory that already exists surfaces as a WebException from
-            // GetResponse, not as a false return.
-            retVal = GetFtpResponse(ftpRequest);
+            // The server refuses a directory that already exists, which GetResponse throws as a
+            // WebException; it is reported as a false return.
+            try
+            {
+                retVal = GetFtpResponse(ftpRequest);
+            }
+            catch (WebException)
+            {
+                retVal = false;
+            }
 
             return retVal;
         }
@@ -271,7 +278,7 @@ namespace Common
             FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.UploadFile, "/" + ftpFileName);
             ftpRequest.UseBinary = true;
 
-            using (FileStream inStream = File.Open(localFileName, FileMode.Open))
+            using (FileStream inStream = File.Open(localFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // Buffer for the uploaded data
                 byte[] buffer = new byte[65536];
@@ -322,7 +329,7 @@ namespace Common
             foreach (string sourceFilePath in sourceFiles)
             {
                 // Each file is opened twice, once here to size it and once to upload it.
-                using (FileStream inStream = File.Open(sourceFilePath, FileMode.Open))
+                using (FileStream inStream = File.Open(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     this.m_iTotalBytesToSend += inStream.Length;
                 }

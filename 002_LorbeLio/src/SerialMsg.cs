@@ -145,7 +145,7 @@ namespace LorbeLio
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) v, ParmFlags.INT, c);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) v, ParmFlags.U16, c);
 			}
 		}
 

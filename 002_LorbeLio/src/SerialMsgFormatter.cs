@@ -179,8 +179,9 @@ namespace LorbeLio
 							// Reached only when no complete message was found. A '(' found here
 							// therefore has eIndex -1, so only the bytes before it are returned
 							// and the partial message stays for the next read. With no '(' every
-							// byte is returned.
-							if(validMsgLocation.eIndex>0)
+							// byte is returned, and so is a full buffer that starts with its '(',
+							// since that message can never close.
+							if(validMsgLocation.eIndex>0 || (msgStart == 0 && count == buffer.Length))
 							{
 								msgEnd = count;
 							}

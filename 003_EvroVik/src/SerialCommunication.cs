@@ -10,6 +10,8 @@ using System.Net.NetworkInformation;
 
 namespace EvroVik
 {
+    public delegate void ConnectionStateChangedHandler(SerialCommunication commHandler, bool connected);
+
     public class SerialCommunication:ISendZenrolioSerial, IDisposable
     {
         private object m_StreamLockObject = new object();
@@ -225,6 +227,12 @@ namespace EvroVik
         /// </summary> 
         public void Send(List<SerialMsg> message)
         {
+            if (m_Stream == null)
+            {
+                EngineeringLog.LogEvent(LogManager.Severity.Error, "SerialCommunication:Send(List<SerialMsg> message) (m_Stream == null).");
+                return;
+            }
+
             SerialMsgFormatter formatter = new SerialMsgFormatter();
             formatter.Serialize(m_Stream, message);
         }
@@ -234,6 +242,12 @@ namespace EvroVik
         /// </summary> 
         public void SendAck(SerialMsg message)
         {
+            if (m_Stream == null)
+            {
+                EngineeringLog.LogEvent(LogManager.Severity.Error, "SerialCommunication:SendAck(SerialMsg message) (m_Stream == null).");
+                return;
+            }
+
             SerialMsgFormatter formatter = new SerialMsgFormatter();
             formatter.SerializeAck(m_Stream, message);
         }

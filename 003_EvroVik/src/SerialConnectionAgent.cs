@@ -49,11 +49,6 @@ namespace EvroVik
         /// <returns>True if the connection limit has been reached.</returns>
         bool TooManyConnections();
     }
-
-    /// <summary>
-    /// Called with true when the connection comes up and false when it goes down.
-    /// </summary>
-    public delegate void ConnectionStateChangedHandler(SerialCommunication com, bool connected);
 }
 
 namespace EvroVik

@@ -123,6 +123,8 @@ namespace EvroVik
                 // The backlog of 10 caps clients waiting to be accepted; further connects may be
                 // refused by the OS.
                 m_Listener.Start(10);
+                // A server that was shut down listens again.
+                m_Running = true;
                 m_ListenerThread = BrimstoneThread.CreateThread(m_ThreadName,
                                                                      new BrimstoneThread.StartingFunction(ListenForConnections));
                 m_ListenerThread.Start();

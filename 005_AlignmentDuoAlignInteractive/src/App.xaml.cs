@@ -39,10 +39,13 @@ namespace Alignment.DuoAlign.Interactive
         protected override void OnExit(ExitEventArgs e)
         {
             // Both objects exist only when startup got past creating formation. If the
-            // FrameDisplayer constructor threw, frameDisplayer could still be null here.
+            // FrameDisplayer constructor threw, frameDisplayer is still null here.
             if (formation != null)
             {
-                frameDisplayer.Dispose();
+                if (frameDisplayer != null)
+                {
+                    frameDisplayer.Dispose();
+                }
                 formation.Dispose();
             }
         }

@@ -88,9 +88,14 @@ namespace Alignment.DuoAlign.Interactive
 
         protected override void DisposeManaged()
         {
-            if (rawFrame != null)
+            // Under the lock, so a frame arriving on the camera thread is not replaced or cloned
+            // while it is disposed.
+            lock (mutex)
             {
-                rawFrame.Dispose();
+                if (rawFrame != null)
+                {
+                    rawFrame.Dispose();
+                }
             }
         }
 

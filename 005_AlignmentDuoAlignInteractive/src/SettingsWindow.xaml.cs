@@ -127,14 +127,18 @@ namespace Alignment.DuoAlign.Interactive
         {
             try
             {
-                // Double.Parse throws ArgumentNullException on null and OverflowException on huge
-                // values. Neither is caught here, so only FormatException is turned into a
+                // Double.Parse throws ArgumentNullException on null, which is not caught here;
+                // FormatException and the OverflowException of a huge value become a
                 // DelayEntryException.
                 double delay = Double.Parse(text, CultureInfo.InvariantCulture);
                 if (delay < minimumDelay) throw new DelayEntryException(@"""" + text + @""" is less than the minimum test pattern transition delay.");
                 if (maximumDelay < delay) throw new DelayEntryException(@"""" + text + @""" is greater than the maximum test pattern transition delay.");
             }
             catch (FormatException ex)
+            {
+                throw new DelayEntryException(@"""" + text + @""" is not a valid number.", ex);
+            }
+            catch (OverflowException ex)
             {
                 throw new DelayEntryException(@"""" + text + @""" is not a valid number.", ex);
             }

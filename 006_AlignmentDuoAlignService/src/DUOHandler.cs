@@ -269,6 +269,8 @@ namespace Alignment.DuoAlign.Service
         // methods below could be lost.
         static void StartAlignment()
         {
+            // A new run reports its own progress, not the last run's.
+            progressPercent = 0;
             formation = new Formation();
 
             try
@@ -329,8 +331,12 @@ namespace Alignment.DuoAlign.Service
             catch
             {
                 // The disconnect above has already run if thread creation failed, so closing here
-                // releases the formation; the state is reset by HandleException, not here.
-                formation.CloseAsync(DisposeFormation);
+                // releases the formation; the state is reset by HandleException, not here. The
+                // field is cleared now, under the caller's lock, so the close releases only this
+                // formation and never one that a later START has made.
+                var closingFormation = formation;
+                formation = null;
+                closingFormation.CloseAsync(closingFormation.Dispose);
                 throw;
             }
         }

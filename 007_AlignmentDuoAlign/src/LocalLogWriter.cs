@@ -13,6 +13,7 @@ namespace Alignment.DuoAlign
     {
         private Func<bool> loadIsEnabled;
         private string fullPath;
+        private readonly object mutex = new object();
 
         public LocalLogWriter(Func<bool> loadIsEnabled, ILogProvider logProvider)
         {
@@ -43,8 +44,13 @@ namespace Alignment.DuoAlign
             {
                 // Recreated on each write so logging still works if the folder is deleted while
                 // the tool runs.
-                Directory.CreateDirectory(FolderPath);
-                File.AppendAllLines(this.fullPath, new string[] { UtcNow + "," + message });
+                // Events come from several threads; one append at a time keeps them from
+                // colliding on the file.
+                lock (this.mutex)
+                {
+                    Directory.CreateDirectory(FolderPath);
+                    File.AppendAllLines(this.fullPath, new string[] { UtcNow + "," + message });
+                }
             }
         }
 

@@ -63,6 +63,8 @@ namespace Alignment.DuoAlign
                     }
                 }
                 catch (FormatException) { }
+                catch (IndexOutOfRangeException) { }
+                catch (OverflowException) { }
             }
 
             this.logProvider.ErrorEvent += this.OnErrorEvent;
@@ -92,8 +94,15 @@ namespace Alignment.DuoAlign
 
         private void OnAlignmentEvent(object s, EventArgs<string> e)
         {
-            this.WriteToTpc(Prefix + e.Arg);
-            this.WriteToLog("LOGN", Prefix + e.Arg);
+            // As with errors, a projector that cannot be reached must not stop alignment.
+            try
+            {
+                this.WriteToTpc(Prefix + e.Arg);
+                this.WriteToLog("LOGN", Prefix + e.Arg);
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+            }
         }
 
         private void WriteToTpc(string message)

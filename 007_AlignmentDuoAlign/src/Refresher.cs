@@ -39,16 +39,17 @@ namespace Alignment.DuoAlign
         }
 
         /// <summary>
-        /// Unsubscribes first so no frame can signal the event after it is disposed. The final Set
-        /// wakes the loop at once instead of after up to three seconds.
+        /// Unsubscribes first so no frame can signal the event after it is disposed. The Set wakes
+        /// a waiting loop; it comes before the close, because once the close is asked for the
+        /// loop thread may dispose the event at any moment.
         /// </summary>
         public void CloseAndDispose()
         {
             this.CheckDisposed();
 
             this.frameProvider.NewFrameEvent -= this.OnNewFrameEvent;
-            this.loopThread.CloseAsync(this.Dispose);
             this.mainAutoResetEvent.Set();
+            this.loopThread.CloseAsync(this.Dispose);
         }
 
         protected override void DisposeManaged()

@@ -111,7 +111,14 @@ namespace Alignment.DuoAlign
         /// </summary>
         protected override void DisposeManaged()
         {
-            this.socket.Shutdown(SocketShutdown.Both);
+            try
+            {
+                this.socket.Shutdown(SocketShutdown.Both);
+            }
+            catch (SocketException)
+            {
+                // A connection that is already gone cannot be shut down; it is still closed.
+            }
             this.socket.Close();
             this.socket = null;
         }

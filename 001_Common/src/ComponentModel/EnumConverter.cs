@@ -199,7 +199,7 @@ namespace Common.ComponentModel
                     // string resource
                     resKey = resKey.Replace("+", "_");
 
-                    returnValue = m_RM.GetString(resKey);
+                    returnValue = m_RM.GetString(resKey, culture);
                 }
 
                 if (returnValue == null)

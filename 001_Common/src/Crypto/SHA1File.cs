@@ -19,15 +19,18 @@ namespace Common.Crypto
         /// <param name="inputFile">  The name of  the input file</param>
         public static string SHA1HashFile(string inputFile)
         {
-            FileStream fs = new FileStream(inputFile, FileMode.Open);
             SHA1 sha = new SHA1CryptoServiceProvider();
+            byte[] result;
 
-            byte[] result = sha.ComputeHash(fs);
+            // The file is only read, and it is closed even when hashing throws.
+            using (FileStream fs = new FileStream(inputFile, FileMode.Open, FileAccess.Read))
+            {
+                result = sha.ComputeHash(fs);
+            }
 
             // we are done hashing. Now convert the binary hash value
             // to a string:
 
-            fs.Close();
             StringBuilder sb = new StringBuilder();
 
             // fill the StringBuilder object with binary data in a loop:

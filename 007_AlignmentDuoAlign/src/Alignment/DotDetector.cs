@@ -354,10 +354,11 @@ namespace Alignment
 
 		private static double ComponentCentroid(ulong[] array)
 		{
-			var nominator = 0ul;
+			// The index-weighted sum is kept in a double, which a large bright dot cannot wrap.
+			var nominator = 0.0;
 			var denominator = 0ul;
 			for (var i = array.GetLowerBound(0); i <= array.GetUpperBound(0); ++i) {
-				nominator += ((uint)i * array[i]);
+				nominator += ((uint)i * (double)array[i]);
 				denominator += array[i];
 			}
 			// A flat profile sums to 0 after the minimum is subtracted, so there is no centroid.

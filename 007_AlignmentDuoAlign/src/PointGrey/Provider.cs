@@ -120,8 +120,21 @@ namespace Alignment.DuoAlign.PointGrey
                     };
 
                     // The new cameras are enumerated only after the old ones have been closed and
-                    // disposed on the background thread.
-                    this.CloseAllCamerasAsync(act);
+                    // disposed on the background thread. A bus that fails there leaves an empty
+                    // list and clears the flag, as below.
+                    this.CloseAllCamerasAsync(
+                        () =>
+                        {
+                            try
+                            {
+                                act();
+                            }
+                            catch (FC2Exception)
+                            {
+                                this.cameras.Clear();
+                                this.UpdateCameras();
+                            }
+                        });
                 }
                 catch (FC2Exception)
                 {
