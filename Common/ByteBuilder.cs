@@ -76,11 +76,10 @@ namespace Common
         public static byte[] SubBytes(byte[] storage, int indexStart, int length)
         {
             byte[] returnBytes = new byte[length];
-            int strlen = length;
             int startIndex = indexStart;
             int index = 0;
 
-            while (index < strlen)
+            while (index < length)
             {
                 returnBytes[index] = storage[startIndex];
                 ++index;

@@ -57,7 +57,7 @@ namespace Common
                 size++;
                 if (size > capacity)
                 {
-                    size = (uint)capacity;
+                    size = capacity;
                     head++;
                     if (head == capacity)
                     {
@@ -108,7 +108,7 @@ namespace Common
         {
             get
             {
-                return (Int32)Size;
+                return Size;
             }
         }
 
@@ -153,7 +153,7 @@ namespace Common
         {
             get
             {
-                return (Int32)Size;
+                return Size;
             }
         }
 

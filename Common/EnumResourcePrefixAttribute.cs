@@ -17,7 +17,7 @@ namespace Common
     /// If the attribute is not define for an enum class, the enum class it declared in nested class this
     /// class would be used
     /// </remarks>
-    [AttributeUsage(AttributeTargets.Enum), ]
+    [AttributeUsage(AttributeTargets.Enum)]
     public sealed class EnumResourcePrefixAttribute : Attribute
     {
         public EnumResourcePrefixAttribute (string inPrefix, string resourceFile, string assemblyFile)
@@ -35,15 +35,15 @@ namespace Common
 
         public static Dictionary<Enum, string> GetStrings(Type enumType)
         {
-        Dictionary<Enum, string> map = new Dictionary<Enum, string>();
+            Dictionary<Enum, string> map = new Dictionary<Enum, string>();
 
-        if (!enumType.IsEnum)
+            if (!enumType.IsEnum)
             {
                 throw new InvalidOperationException("Not an enum");
             }
-        
-        object[] attributes = enumType.GetCustomAttributes(typeof (EnumResourcePrefixAttribute), false);
-        if ((attributes.Length == 0) || (attributes.Length > 1))
+
+            object[] attributes = enumType.GetCustomAttributes(typeof (EnumResourcePrefixAttribute), false);
+            if ((attributes.Length == 0) || (attributes.Length > 1))
             {
                 throw new InvalidOperationException("Bad EnumResourcePrefix on enum");
             }
@@ -100,13 +100,7 @@ namespace Common
 
         public static bool ContainsValue(Dictionary<Enum, string> mapToLookup, string valueGiven)
         {
-            bool returnValue = false; 
-
-            if (mapToLookup.ContainsValue(valueGiven))
-            {
-                returnValue = true;
-            }
-            return returnValue;
+            return mapToLookup.ContainsValue(valueGiven);
         }
 
         public static System.Enum GetKeyForValue(Dictionary<Enum, string> mapToLookup, string valueGiven)

@@ -1,14 +1,10 @@
 namespace Common
 {
     using System;
-    using System.Collections;
-    using System.Collections.Generic;
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
-    using System.Xml.XPath;
     using Common.Logging;
-    using System.Runtime.InteropServices;
 
     /// <summary>
     /// FTP Client class.
@@ -111,17 +107,13 @@ namespace Common
         /// <returns>Array of strings.</returns>
         public string[] ListDirectory(string baseDirectory)
         {
-            string[] ftpList = null;
-
             // A null or empty directory lists the configured base address.
             FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.ListDirectory, baseDirectory);
             string response = GetFtpStringResponse(ftpRequest);
 
             // Each name in the listing is one line, ended by CR LF or LF alone; blank lines are
             // dropped, so an empty listing gives an empty array.
-            ftpList = response.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-
-            return ftpList;
+            return response.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
@@ -183,20 +175,19 @@ namespace Common
         public void DownloadFile(Uri serverUri, string localFileName)
         {
             // Issue FTP request
-            WebRequest ftpRequest = WebRequest.Create(serverUri);
+            FtpWebRequest ftpRequest = (FtpWebRequest)WebRequest.Create(serverUri);
             // Built directly from serverUri, so the configured base address is ignored here.
             ftpRequest.Credentials = new NetworkCredential(this.m_UserName, this.m_Password);
 
             // Explicitly define the method so we can change the passive FTP mode.
             // XP Embedded systems often block passive FTP, so standard FTP is used there.
-            FtpWebRequest ftpReq = (FtpWebRequest)ftpRequest;
-            ftpReq.Method = WebRequestMethods.Ftp.DownloadFile;
+            ftpRequest.Method = WebRequestMethods.Ftp.DownloadFile;
 
             // UsePassive is set explicitly on every path except a loopback host, which keeps the
             // FtpWebRequest default.
             if (OSInfo.IsXPEmbedded())
             {
-                ftpReq.UsePassive = false;
+                ftpRequest.UsePassive = false;
             }
             else
             {
@@ -211,25 +202,23 @@ namespace Common
                     if (hostEntry.AddressList.Length == 0
                         || !IPAddress.Loopback.Equals(hostEntry.AddressList[0]))
                     {
-                        ftpReq.UsePassive = true;
+                        ftpRequest.UsePassive = true;
                     }
                 }
                 catch (SocketException)
                 {
                     // Host lookup failed; fall back to passive FTP.
-                    ftpReq.UsePassive = true;
+                    ftpRequest.UsePassive = true;
                 }
             }
 
-            ServicePoint sp = ftpReq.ServicePoint;
+            ServicePoint sp = ftpRequest.ServicePoint;
             // One connection per service point, so requests to the same server are serialised.
             sp.ConnectionLimit = 1;
 
-            Stream responseStream = null;
-
-            using (FtpWebResponse response = (FtpWebResponse)ftpReq.GetResponse())
+            using (FtpWebResponse response = (FtpWebResponse)ftpRequest.GetResponse())
             {
-                responseStream = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
 
                 if (responseStream != null)
                 {
@@ -287,10 +276,10 @@ namespace Common
 
                 using (Stream outStream = ftpRequest.GetRequestStream())
                 {
-                    int readBytes = 0;
+                    int readBytes;
                     do
                     {
-                        readBytes = (int)inStream.Read(buffer, 0, buffer.Length);
+                        readBytes = inStream.Read(buffer, 0, buffer.Length);
                         outStream.Write(buffer, 0, readBytes);
 
                         // Adds to a total kept across calls; UploadAllFilesInDirectory resets it
@@ -383,15 +372,10 @@ namespace Common
         /// <returns>String with content.</returns>
         public string GetFileContents(string ftpFileName)
         {
-            string result = string.Empty;
-
             FtpWebRequest ftpRequest = CreateFtpRequest(WebRequestMethods.Ftp.DownloadFile, ftpFileName);
-            result = GetFtpStringResponse(ftpRequest);
 
             // Leading and trailing whitespace and line breaks are removed from the file text.
-            result = result.Trim();
-
-            return result;
+            return GetFtpStringResponse(ftpRequest).Trim();
         }
 
         /// <summary>
@@ -402,8 +386,6 @@ namespace Common
         /// <returns>FtpWebRequest that was created.</returns>
         protected FtpWebRequest CreateFtpRequest(string ftpRequestType, string baseDirectory)
         {
-            FtpWebRequest ftpRequest = null;
-
             Uri currentUri = this.m_FtpAddress;
 
             // A relative base directory is combined with the address under normal URI rules, so a
@@ -419,7 +401,7 @@ namespace Common
                 currentUri = new UriBuilder(currentUri) { Port = this.m_iPort }.Uri;
             }
 
-            ftpRequest = (FtpWebRequest)WebRequest.Create(currentUri);
+            FtpWebRequest ftpRequest = (FtpWebRequest)WebRequest.Create(currentUri);
             // KeepAlive off closes the control connection after each request.
             ftpRequest.KeepAlive = false;
             ftpRequest.Method = ftpRequestType;

@@ -18,7 +18,7 @@ namespace Common.ComponentModel
 
         private System.Resources.ResourceManager m_RM;
         private TypeConverter.StandardValuesCollection m_Collection;
-        private IDictionary<CultureInfo, IDictionary<object, string>> mapmap = new Dictionary<CultureInfo, IDictionary<object, string>>();
+        private IDictionary<CultureInfo, IDictionary<object, string>> m_DisplayNameCache = new Dictionary<CultureInfo, IDictionary<object, string>>();
 
 
         public EnumConverter(Type enumType)
@@ -131,13 +131,13 @@ namespace Common.ComponentModel
             string returnValue = null;
             string cachedValue = null;
 
-            lock (mapmap)
+            lock (m_DisplayNameCache)
             {
                 if (culture != null)
                 {
-                    if (mapmap.ContainsKey(culture))
+                    if (m_DisplayNameCache.ContainsKey(culture))
                     {
-                        IDictionary<object, string> map = mapmap[culture];
+                        IDictionary<object, string> map = m_DisplayNameCache[culture];
                         if (map.TryGetValue(enumValue, out cachedValue))
                         {
                             return cachedValue;
@@ -209,19 +209,19 @@ namespace Common.ComponentModel
                 else
                 {
                     //save this in the cache
-                    lock (mapmap)
+                    lock (m_DisplayNameCache)
                     {
                         if (culture != null)
                         {
                             IDictionary<object, string> includeMap;
-                            if (mapmap.ContainsKey(culture))
+                            if (m_DisplayNameCache.ContainsKey(culture))
                             {
-                                includeMap = mapmap[culture];
+                                includeMap = m_DisplayNameCache[culture];
                             }
                             else
                             {
                                 includeMap = new Dictionary<object, string>();
-                                mapmap.Add(culture, includeMap);
+                                m_DisplayNameCache.Add(culture, includeMap);
                             }
 
                             if (!includeMap.ContainsKey(enumValue))
@@ -238,8 +238,7 @@ namespace Common.ComponentModel
         public static string GetEnumStringForCulture(Enum value, CultureInfo culture)
         {
             EnumConverter converter = new EnumConverter(value.GetType());
-            string localStringValue = converter.GetDisplayName(value, culture);
-            return localStringValue;
+            return converter.GetDisplayName(value, culture);
         }
     }
 }

@@ -96,7 +96,7 @@ namespace Common.Crypto
                 int current;
                 for (int index = 0; index < length; index++)
                 {
-                    current = Convert.ToInt32("" + temp.Substring(index * 2, 2), 16);
+                    current = Convert.ToInt32(temp.Substring(index * 2, 2), 16);
                     salt[index] = Convert.ToByte(current);
                 }
             }

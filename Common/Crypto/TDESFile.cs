@@ -65,7 +65,7 @@ namespace Common.Crypto
                 // this is the manual, loop-based encryption
                 while (pos < length)
                 {
-                    numRead = fsr.Read(buffer, 0, 10240);
+                    numRead = fsr.Read(buffer, 0, buffer.Length);
                     crStream.Write(buffer, 0, numRead);
                     pos += numRead;
                 }
@@ -110,7 +110,7 @@ namespace Common.Crypto
                 // this is the manual, loop-based decryption
                 while (pos < length)
                 {
-                    numRead = fsr.Read(buffer, 0, 10240);
+                    numRead = fsr.Read(buffer, 0, buffer.Length);
                     crStream.Write(buffer, 0, numRead);
                     pos += numRead;
                 }

@@ -52,9 +52,7 @@ namespace Common.DebugLib
                 return;
             }
 
-            StackFrame frame = null;
-
-            frame = new StackFrame(stackIndex + 1, true);
+            StackFrame frame = new StackFrame(stackIndex + 1, true);
             StringBuilder stringBuilder = new StringBuilder();
 
             string file = frame.GetFileName();
@@ -66,7 +64,7 @@ namespace Common.DebugLib
                 file = "unknown file";
             }
 
-            stringBuilder.Append("" + file + "(" + line.ToString(CultureInfo.InvariantCulture) + "): " + DebugLevelString[(int)debugLevel] + ": " + message);
+            stringBuilder.Append(file + "(" + line.ToString(CultureInfo.InvariantCulture) + "): " + DebugLevelString[(int)debugLevel] + ": " + message);
             Console.WriteLine(stringBuilder.ToString());
         }
 

@@ -17,8 +17,8 @@ namespace Common.Logging
 
         public EngineeringLogFilter()
         {
-            // The default level 1 is Severity.Debug, so Trace entries are filtered out.
-            Initializer(1);
+            // The default level is Severity.Debug, so Trace entries are filtered out.
+            Initializer((int)LogManager.Severity.Debug);
         }
 
         public EngineeringLogFilter(int logSeverity)

@@ -142,7 +142,7 @@ namespace Common.Logging
                                 if (logEntries.TryGetValue("severity", out severity))
                                 {
                                     // An entry with severity Ok is dropped for Event logs.
-                                    if (severity == ((LogManager.Severity)LogManager.Severity.Ok).ToString())
+                                    if (severity == LogManager.Severity.Ok.ToString())
                                     {
                                         // Having matching "ok" messages is confusing.  They're treated as
                                         // conditions, as long as the condition exists the "not ok" timestamp
@@ -198,10 +198,8 @@ namespace Common.Logging
                 // Log the event.
                 if (publishLogMessage)
                 {
-                    StackFrame sFrame = null;
-
                     // Throws ArgumentOutOfRangeException if the stack is shallower than the depth.
-                    sFrame = new StackFrame(m_callstackDepth, true);
+                    StackFrame sFrame = new StackFrame(m_callstackDepth, true);
 
                     StringBuilder sb = new StringBuilder();
 

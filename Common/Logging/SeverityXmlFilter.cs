@@ -78,9 +78,7 @@ namespace Common.Logging
         /// <returns>The log status as a string.</returns>
         private static string LogSeverityToString(LogManager.Severity inLogSeverity)
         {
-            TypeConverter t = LogSeverityConverter;
-
-            return t.ConvertToString(inLogSeverity);
+            return LogSeverityConverter.ConvertToString(inLogSeverity);
         }
         
         /// <summary>
