@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -18,7 +16,7 @@ namespace LorbeLio
 			// block stays allocated and is owned through m_Message.
 			unsafe
 			{
-				ZenrolioSerialMsg* message = (ZenrolioSerialMsg*) Marshal.AllocHGlobal(1056).ToPointer();
+				ZenrolioSerialMsg* message = (ZenrolioSerialMsg*) Marshal.AllocHGlobal(sizeof(ZenrolioSerialMsg)).ToPointer();
 				bool constructed = false;
 				try
 				{
@@ -86,12 +84,10 @@ namespace LorbeLio
 
 		public int GetLongValue(int index)
 		{
-			int retVal;
 			unsafe
 			{
-				retVal = ZenrolioSerialMsg.GetLongValue(m_Message, (ushort) index);
+				return ZenrolioSerialMsg.GetLongValue(m_Message, (ushort) index);
 			}
-			return retVal;
 		}
 
 		public override string ToString()
@@ -117,109 +113,109 @@ namespace LorbeLio
 		/// <summary>
 		/// The value is cut to 16 bits, so 70000 is stored as 4464.
 		/// </summary>
-		public void SetParm(int i, int value)
+		public void SetParm(int index, int value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.INT, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.INT, 0);
 			}
 		}
 
-		public void SetParm(int i, [MarshalAs(UnmanagedType.U1)] bool v, sbyte c)
+		public void SetParm(int index, bool value, sbyte modifier)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, v ? (short) 1 : (short) 0, ParmFlags.BOOL, c);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, value ? (short) 1 : (short) 0, ParmFlags.BOOL, modifier);
 			}
 		}
 
-		public void SetParm(int i, byte v, sbyte c)
+		public void SetParm(int index, byte value, sbyte modifier)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) v, ParmFlags.U8, c);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.U8, modifier);
 			}
 		}
 
-		public void SetParm(int i, ushort v, sbyte c)
+		public void SetParm(int index, ushort value, sbyte modifier)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) v, ParmFlags.U16, c);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.U16, modifier);
 			}
 		}
 
-		public void SetParm(int i, short v, sbyte c)
+		public void SetParm(int index, short value, sbyte modifier)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, v, ParmFlags.INT, c);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, value, ParmFlags.INT, modifier);
 			}
 		}
 
-		public void SetParm(int i, [MarshalAs(UnmanagedType.U1)] bool value)
+		public void SetParm(int index, bool value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, value ? (short) 1 : (short) 0, ParmFlags.BOOL, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, value ? (short) 1 : (short) 0, ParmFlags.BOOL, 0);
 			}
 		}
 
-		public void SetParm(int i, byte value)
+		public void SetParm(int index, byte value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.U8, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.U8, 0);
 			}
 		}
 
-		public void SetParm(int i, short value)
+		public void SetParm(int index, short value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, value, ParmFlags.INT, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, value, ParmFlags.INT, 0);
 			}
 		}
 
-		public void SetParm(int i, ushort value)
+		public void SetParm(int index, ushort value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.U16, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.U16, 0);
 			}
 		}
 
 		/// <summary>
 		/// Only the low 32 bits of value reach the native call.
 		/// </summary>
-		public void SetParm(ushort i, long value)
+		public void SetParm(ushort index, long value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, i, (int) value, ParmFlags.HEX);
+				ZenrolioSerialMsg.SetValue(m_Message, index, (int) value, ParmFlags.HEX);
 			}
 		}
 
 		/// <summary>
 		/// Like SetParm4, only the low 16 bits of value are kept.
 		/// </summary>
-		public void SetParm2(int i, int value)
+		public void SetParm2(int index, int value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.HEX2, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.HEX2, 0);
 			}
 		}
 
-		public void SetParm4(int i, int value)
+		public void SetParm4(int index, int value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetValue(m_Message, (ushort) i, (short) value, ParmFlags.HEX4, 0);
+				ZenrolioSerialMsg.SetValue(m_Message, (ushort) index, (short) value, ParmFlags.HEX4, 0);
 			}
 		}
 
-		public void SetDelimiter(int index, [MarshalAs(UnmanagedType.U2)] char value)
+		public void SetDelimiter(int index, char value)
 		{
 			ushort fullIndex = (ushort) index;
 			unsafe
@@ -230,7 +226,7 @@ namespace LorbeLio
 			}
 		}
 
-		public void SetModifier(int index, [MarshalAs(UnmanagedType.U2)] char mod)
+		public void SetModifier(int index, char mod)
 		{
 			unsafe
 			{
@@ -258,18 +254,11 @@ namespace LorbeLio
 			m_EncodedMessage = Encoding.ASCII.GetString(byteArray, index, length);
 		}
 
-		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
-			// Both paths release the native message, so the finalizer path frees it as well.
-			if(disposing)
-			{
-				Release();
-			}
-			else
-			{
-				Release();
-			}
+			// Disposing or not, the native message is released, so the finalizer path frees it as
+			// well.
+			Release();
 		}
 
 		public void Dispose()
@@ -426,11 +415,11 @@ namespace LorbeLio
 			}
 		}
 
-		public void SetParm(int i, string value)
+		public void SetParm(int index, string value)
 		{
 			unsafe
 			{
-				ZenrolioSerialMsg.SetText(m_Message, (ushort) i, value);
+				ZenrolioSerialMsg.SetText(m_Message, (ushort) index, value);
 			}
 		}
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Runtime.CompilerServices;
 
 namespace LorbeLio
 {
@@ -23,17 +21,11 @@ namespace LorbeLio
 	{
 		byte[] buffer;
 		int byteCount;
-		static byte controlH;
-		static byte backspace;
+		const byte controlH = 8;
+		const byte backspace = 127;
 		SerializationBinder binder;
 		StreamingContext context;
 		ISurrogateSelector surrogateSelector;
-
-		static SerialMsgFormatter()
-		{
-			backspace = 127;
-			controlH = 8;
-		}
 
 		public SerialMsgFormatter()
 		{
@@ -329,8 +321,8 @@ namespace LorbeLio
 				byte c = data[indexData];
 				switch(c)
 				{
-					case 127:
-					case 8:
+					case backspace:
+					case controlH:
 						// remove one previous character if there is one
 						if(indexUsed>0)
 						{
@@ -389,7 +381,7 @@ namespace LorbeLio
 
 		#endregion
 
-		protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected void Dispose(bool disposing)
 		{
 			if(disposing)
 			{
