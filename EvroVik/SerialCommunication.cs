@@ -280,7 +280,7 @@ namespace EvroVik
         protected virtual void Dispose(bool disposing)
         {
             // No finalizer is declared, so only the disposing path does any work.
-            if (disposing == true)
+            if (disposing)
             {
                 this.Disconnect();
             }

@@ -1,8 +1,8 @@
 using System;
-using System.Linq;
+using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using Common.Logging;
+using EvroVik.Handlers;
 using LorbeLio;
 
 namespace EvroVik
@@ -49,12 +49,6 @@ namespace EvroVik
         /// <returns>True if the connection limit has been reached.</returns>
         bool TooManyConnections();
     }
-}
-
-namespace EvroVik
-{
-    using System.Collections.Generic;
-    using EvroVik.Handlers;
 
     /// <summary>
     /// Talks with one client: reads its messages through a SerialCommunication and hands each to

@@ -97,11 +97,11 @@ namespace EvroVik
         /// Scales a float to a fixed-point long, for example 1.235f with multiplier 1000 gives
         /// 1235.
         /// </summary>
-        public static long ConvertFloatToLongParam(float ValueToConvert, long floatToLongMultiplier)
+        public static long ConvertFloatToLongParam(float valueToConvert, long floatToLongMultiplier)
         {
             // The product is computed in float before widening to double, so rounding can still be
             // off by one for large values.
-            double dValueToConvert = ValueToConvert * floatToLongMultiplier;
+            double dValueToConvert = valueToConvert * floatToLongMultiplier;
 
             // need to reround it.  The cast operator is much stronger than a simple round and has better
             // results while working with floats.
