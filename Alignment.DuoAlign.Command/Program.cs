@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using System.Threading;
 
 namespace Alignment.DuoAlign.Command
@@ -76,9 +75,7 @@ namespace Alignment.DuoAlign.Command
                 {
                     using (DotCapturer capturer = formation.CreateDotCapturer())
                     {
-                        Sleep sleep = new Sleep(Thread.Sleep);
-                        Func<int, Point> capture = new Func<int, Point>(capturer.Capture);
-                        formation.CreateCenterManyProjectorAligner().Align(sleep, capture);
+                        formation.CreateCenterManyProjectorAligner().Align(Thread.Sleep, capturer.Capture);
                         return result;
                     }
                 }
