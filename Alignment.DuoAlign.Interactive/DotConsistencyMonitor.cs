@@ -42,7 +42,7 @@ namespace Alignment.DuoAlign.Interactive
         /// <summary>
         /// Initialised with an empty handler so it can be raised without a null check.
         /// </summary>
-        public event EventHandler<Alignment.EventArgs<double>> ConsistencyUpdatedEvent = ((param0, param1) => { });
+        public event EventHandler<Alignment.EventArgs<double>> ConsistencyUpdatedEvent = ((s, e) => { });
 
         #endregion event ConsistencyUpdatedEvent
 

@@ -18,7 +18,7 @@ namespace Alignment.DuoAlign.Interactive
     {
         #region Event
 
-        public event EventHandler<EventArgs> NewFrameEvent = ((param0, param1) => { });
+        public event EventHandler<EventArgs> NewFrameEvent = ((s, e) => { });
 
         #endregion
 
@@ -255,8 +255,8 @@ namespace Alignment.DuoAlign.Interactive
 
         private static Rect Scale(System.Drawing.Size unscaledSize, System.Drawing.Size scaledSize, Rect unscaledRect)
         {
-            var xScale = (double)scaledSize.Width / (double)unscaledSize.Width;
-            var yScale = (double)scaledSize.Height / (double)unscaledSize.Height;
+            var xScale = (double)scaledSize.Width / unscaledSize.Width;
+            var yScale = (double)scaledSize.Height / unscaledSize.Height;
             return new Rect
             {
                 X = unscaledRect.X * xScale,
@@ -364,7 +364,7 @@ namespace Alignment.DuoAlign.Interactive
 
         private static double AspectRatio(System.Drawing.Size size)
         {
-            return (double)size.Width / (double)size.Height;
+            return (double)size.Width / size.Height;
         }
 
         private static double AspectRatio(System.Windows.Size size)
@@ -399,8 +399,7 @@ namespace Alignment.DuoAlign.Interactive
 
         private static int DownRound(double toRound)
         {
-            var retVal = Convert.ToInt32(Math.Floor(toRound));
-            return retVal;
+            return Convert.ToInt32(Math.Floor(toRound));
         }
 
         /// <summary>

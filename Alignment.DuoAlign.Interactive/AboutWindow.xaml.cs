@@ -34,16 +34,16 @@ namespace Alignment.DuoAlign.Interactive
             string text = "";
             
             // Get the Product
-            var pAttribute = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0] as AssemblyProductAttribute;
-            text += pAttribute.Product.ToString();
+            var productAttribute = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0] as AssemblyProductAttribute;
+            text += productAttribute.Product;
             text += "\n\n";
             // Get the Version
-            var vAttribute = (AssemblyInformationalVersionAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false).FirstOrDefault();
+            var versionAttribute = (AssemblyInformationalVersionAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false).FirstOrDefault();
             // The informational version is preferred; without it the numeric assembly version is
             // shown, with no "v" prefix.
-            if (vAttribute != null) 
+            if (versionAttribute != null) 
             {
-                text += String.Format("Version  v{0}", vAttribute.InformationalVersion);
+                text += String.Format("Version  v{0}", versionAttribute.InformationalVersion);
             }
             else
             {
@@ -52,8 +52,8 @@ namespace Alignment.DuoAlign.Interactive
             }
             text += "\n\n";
             // Get the Copyright
-            var cAttribute = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0] as AssemblyCopyrightAttribute;
-            text += cAttribute.Copyright.ToString();
+            var copyrightAttribute = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0] as AssemblyCopyrightAttribute;
+            text += copyrightAttribute.Copyright;
             text += "\n\n";
             text += "IN NO EVENT WILL ZENROLIO DIGITAL SYSTEMS USA, INC. (HEREAFTER THE \"COMPANY\") BE LIABLE TO ANY PARTY " +
                 "FOR DIRECT, INDIRECT, SPECIAL, INCIDENTAL, OR CONSEQUENTIAL DAMAGES, INCLUDING LOST PROFITS, LOST REVENUES " +
