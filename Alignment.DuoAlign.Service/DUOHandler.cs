@@ -1,11 +1,7 @@
 using System;
-using System.Linq;
-using Alignment;
-using Alignment.DuoAlign;
 using LorbeLio;
 using EvroVik;
 using EvroVik.Handlers;
-using WPoint = System.Windows.Point;
 
 namespace Alignment.DuoAlign.Service
 {
@@ -207,7 +203,7 @@ namespace Alignment.DuoAlign.Service
 
         #region ISerialHandler Implementation
 
-        public bool IsValidSubCode(LorbeLio.SerialMsg message)
+        public bool IsValidSubCode(SerialMsg message)
         {
             if (null == message)
                 throw new ArgumentNullException("message");
@@ -216,7 +212,7 @@ namespace Alignment.DuoAlign.Service
                 && (statSubCode == message.SubCode || vestSubCode == message.SubCode);
         }
 
-        public string GetSubCodeName(LorbeLio.SerialMsg message)
+        public string GetSubCodeName(SerialMsg message)
         {
             return code;
         }
@@ -224,7 +220,7 @@ namespace Alignment.DuoAlign.Service
         /// <summary>
         /// the control type which is used for serial inter-lock
         /// </summary>
-        public ControlType GetControlType(LorbeLio.SerialMsg message)
+        public ControlType GetControlType(SerialMsg message)
         {
             return ControlType.INTERFACE_BOX;
         }
@@ -232,12 +228,12 @@ namespace Alignment.DuoAlign.Service
         /// <summary>
         /// the control class which is used for serial inter-lock
         /// </summary>
-        public ControlClass GetControlClass(LorbeLio.SerialMsg message)
+        public ControlClass GetControlClass(SerialMsg message)
         {
             return ControlClass.ALIGN;
         }
 
-        public object GetDefaultValue(LorbeLio.SerialMsg message)
+        public object GetDefaultValue(SerialMsg message)
         {
             if (null == message)
                 throw new ArgumentNullException("message");
