@@ -1,7 +1,7 @@
 // Stand-in for the FlyCapture2 camera SDK (a device SDK that cannot be had here), with only the
-// members that 007's PointGrey classes call. It reports one camera whose frames, 15 a second, are
-// 640x480 and dark but for a bright round dot at each position in the scene file that the
-// projector stand-in writes.
+// members that Alignment.DuoAlign's PointGrey classes call. It reports one camera whose frames,
+// 15 a second, are 640x480 and dark but for a bright round dot at each position in the scene file
+// that the projector stand-in writes.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
