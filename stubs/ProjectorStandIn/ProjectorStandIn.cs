@@ -2,9 +2,10 @@
 // given on the command line is served as one projector on TCP port 5000, answering the text
 // protocol as Alignment.DuoAlign sends and reads it. A projector reports itself as a
 // series-three model (060) with its lamp on, knows the default test pattern names of
-// Alignment.DuoAlign's Settings and refuses any other, and moves its lens on LHO/LVO commands. While it shows the dot pattern, its dot is
-// published to the scene file that the camera stand-in draws: a start position per projector
-// plus its lens steps times a small number of pixels per step.
+// Alignment.DuoAlign's Settings and refuses any other, and moves its lens on LHO/LVO commands.
+// While it shows the dot pattern, its dot is published to the scene file that the camera
+// stand-in draws: a start position per projector plus its lens steps times a small number of
+// pixels per step.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
