@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Alignment.DuoAlign.PointGrey;
 
@@ -61,7 +62,7 @@ namespace Alignment.DuoAlign
                 this.logProvider.Attach(this.ProjectorsConnector);
                 this.logProvider.Attach(this.SingleCamera);
                 this.logProvider.Attach(this.AlignmentThread);
-                var localLogWriter = new LocalLogWriter(this.Settings.LocalLoggingIsEnabled.Load, this.LogProvider);
+                new LocalLogWriter(this.Settings.LocalLoggingIsEnabled.Load, this.LogProvider);
             }
             catch
             {
@@ -142,10 +143,10 @@ namespace Alignment.DuoAlign
             return fixedTestPatternDisplayer;
         }
 
-        public System.Collections.Generic.IDictionary<TextAndSocket, ITestPatternDisplayer> CreateUnfixedProjectors()
+        public IDictionary<TextAndSocket, ITestPatternDisplayer> CreateUnfixedProjectors()
         {
-            System.Collections.Generic.IDictionary<TextAndSocket, ITestPatternDisplayer> targets =
-                new System.Collections.Generic.Dictionary<TextAndSocket, ITestPatternDisplayer>();
+            IDictionary<TextAndSocket, ITestPatternDisplayer> targets =
+                new Dictionary<TextAndSocket, ITestPatternDisplayer>();
 
             // One displayer per unfixed socket; a duplicate key would make Add throw.
             foreach (var sock in this.ProjectorsConnector.Unfixed)
@@ -165,7 +166,7 @@ namespace Alignment.DuoAlign
 
         public CenterManyProjectorAligner CreateCenterManyProjectorAligner(
             ITestPatternDisplayer fixedTestPatternDisplayer,
-            System.Collections.Generic.IDictionary<TextAndSocket, ITestPatternDisplayer> unfixedProjectors)
+            IDictionary<TextAndSocket, ITestPatternDisplayer> unfixedProjectors)
         {
             var aligner =
                 new CenterManyProjectorAligner(
@@ -209,7 +210,7 @@ namespace Alignment.DuoAlign
             // capturer.
             this.AlignmentThread.Start(
                 () =>
-                aligner.Align(new Sleep(sleeper.Sleep), capturer.Capture),
+                aligner.Align(sleeper.Sleep, capturer.Capture),
                 notifyTerminate,
                 () =>
                 capturer.Dispose());

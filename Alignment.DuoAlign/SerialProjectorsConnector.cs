@@ -653,7 +653,7 @@ namespace Alignment.DuoAlign
                 {
                     if (overseer.Y.Direction == Math.Sign(y))
                     {
-                        current = overseer.Y.MoveSameDirection(current, 1, (int)y);
+                        current = overseer.Y.MoveSameDirection(current, 1, y);
                     }
 
                     current = overseer.Y.ChangeDirection(current);
@@ -663,19 +663,19 @@ namespace Alignment.DuoAlign
                     // Done when each axis either needs no steps or needs exactly one step against
                     // its current direction. One step back would only cost a direction change, so
                     // the dot counts as on target.
-                    if (((int)x == 0 || -overseer.X.Direction == (int)x) && ((int)y == 0 || -overseer.Y.Direction == (int)y))
+                    if ((x == 0 || -overseer.X.Direction == x) && (y == 0 || -overseer.Y.Direction == y))
                     {
                         ProgressNumerator = ProgressDenominator;
 
                         return;
                     }
-                    else if (Math.Abs((int)y) < Math.Abs((int)x))
+                    else if (Math.Abs(y) < Math.Abs(x))
                     {
-                        current = MoveAllowedDirection(overseer.X, current, (int)x);
+                        current = MoveAllowedDirection(overseer.X, current, x);
                     }
                     else
                     {
-                        current = MoveAllowedDirection(overseer.Y, current, (int)y);
+                        current = MoveAllowedDirection(overseer.Y, current, y);
                     }
                 }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Alignment.DuoAlign;
 
 namespace Alignment.DuoAlign
 {

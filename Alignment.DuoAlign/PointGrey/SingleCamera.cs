@@ -61,7 +61,7 @@ namespace Alignment.DuoAlign.PointGrey
         {
             lock (this.mutex)
             {
-                var newCamera = (IFrameProvider)null;
+                IFrameProvider newCamera = null;
                 var cameras = this.provider.Cameras;
                 // With more than one camera there is no way to choose, so that case counts as no
                 // camera.
